@@ -17,7 +17,7 @@ if [ ! -f "$tls/store.crt" ]; then
 fi
 cert-sync --quiet --user "$tls/ca.crt" >&2
 grep -q '[[:space:]]store\.example\b' /etc/hosts || echo "127.0.0.1 store.example" >> /etc/hosts
-answers() { curl -s -o /dev/null --cacert "$tls/ca.crt" https://store.example/; }
+answers() { curl -sk -o /dev/null https://store.example/; }
 answers && exit 0
 python3 "$here/server.py" "$tls/store.crt" "$tls/store.key" > "$tls/server.log" 2>&1 &
 pid=$!
