@@ -2,8 +2,9 @@
 # Brings up the stand-in store (server.py) for store.example on 127.0.0.1:443. Once a machine, it
 # makes a certificate authority and a store.example certificate, kept outside the checkout so that
 # every clone shares them. Each time it has Mono trust the authority and makes sure /etc/hosts sends
-# store.example to this machine (the code keeps its address). It starts the server in the background unless one already answers, and then prints the
-# new server's process id on stdout, so the caller can stop what it started.
+# store.example to this machine (the code keeps its address). It starts the server in the background
+# unless one already answers, and then prints the new server's process id on stdout, so the caller
+# can stop what it started.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 tls=${XDG_DATA_HOME:-$HOME/.local/share}/hush-store-stand-in
