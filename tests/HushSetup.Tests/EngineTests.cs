@@ -57,7 +57,7 @@ namespace HushSetup.Tests {
       string hash;
       using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLowerInvariant();
       Call("VerifyHash", file, hash, "wrong");
-      Assert.Equal("wrong", Assert.Throws<IOException>(() => Call("VerifyHash", file, hash.Replace(hash[0], hash[0] == 'a' ? 'b' : 'a'), "wrong")).Message);
+      Assert.Equal("wrong", Assert.Throws<IOException>(() => Call("VerifyHash", file, new string('0', 64), "wrong")).Message);
     }
 
     [Fact]
