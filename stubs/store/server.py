@@ -3,7 +3,7 @@ licence server's stand-in, so it always refuses: activate.php answers 400 when t
 email or code, else 200 with {"valid": false}; download.php answers 403, since nothing is handed
 out without a confirmed purchase; other paths 404. Prints one line per request: the path and the
 names of the fields it got.
-Usage: python3 server.py CERT KEY [PORT]"""
+Usage: python3 server.py CERT KEY"""
 import json
 import ssl
 import sys
@@ -58,6 +58,6 @@ class Store(BaseHTTPRequestHandler):
 if __name__ == "__main__":
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.load_cert_chain(sys.argv[1], sys.argv[2])
-    server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[3]) if len(sys.argv) > 3 else 443), Store)
+    server = ThreadingHTTPServer(("127.0.0.1", 443), Store)
     server.socket = context.wrap_socket(server.socket, server_side=True)
     server.serve_forever()

@@ -26,10 +26,11 @@ namespace HushSetup.Tests {
     }
 
     public void Dispose() {
-      if (!form.IsDisposed) { Field<CancellationTokenSource>("operation")?.Cancel(); Pump(() => Field<object>("operation") == null); form.Dispose(); }
+      if (!form.IsDisposed) { Field<CancellationTokenSource>("operation")?.Cancel(); Pump(() => !Running); form.Dispose(); }
     }
 
-    T Field<T>(string name) { return (T)typeof(SetupForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form); }
+    static T Field<T>(SetupForm owner, string name) { return (T)typeof(SetupForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner); }
+    T Field<T>(string name) { return Field<T>(form, name); }
     Button Install => Field<Button>("install");
     Button Cancel => Field<Button>("cancel");
     string Status => Field<Label>("status").Text;
@@ -146,7 +147,7 @@ namespace HushSetup.Tests {
       using (var idle = new SetupForm()) {
         idle.Show();
         Pump(() => idle.Visible);
-        ((Button)typeof(SetupForm).GetField("cancel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(idle)).PerformClick();
+        Field<Button>(idle, "cancel").PerformClick();
         Pump(() => idle.IsDisposed);
       }
     }
