@@ -160,8 +160,7 @@ namespace HushSetup {
                 using (LinearGradientBrush scrim = new LinearGradientBrush(new Rectangle(0, 100, 580, 386), Color.FromArgb(252, 10, 10, 10), Color.FromArgb(0, 10, 10, 10), 0f)) {
                     // Factor 0 keeps the nearly opaque background colour up to 72% of the width,
                     // about x 418. From there the scrim fades to transparent at x 580.
-                    Blend blend = new Blend { Factors = new float[] { 0f, 0f, 1f }, Positions = new float[] { 0f, .72f, 1f } };
-                    scrim.Blend = blend;
+                    scrim.Blend = new Blend { Factors = new float[] { 0f, 0f, 1f }, Positions = new float[] { 0f, .72f, 1f } };
                     g.FillRectangle(scrim, 0, 100, 580, 386);
                 }
                 g.Restore(state);
@@ -222,7 +221,7 @@ namespace HushSetup {
                 double center = .47 + .04 * Math.Sin(phase * .5);
                 double pressure = Bump(x, center, .17);
                 // Each bar extends amp above y 311 and 0.92 × amp below it.
-                using (Pen pen = new Pen(ColorAt(.78, (int)(239d), (int)(220d - 140d * pressure), (int)(219d - 132d * pressure)), .9f))
+                using (Pen pen = new Pen(ColorAt(.78, 239, (int)(220d - 140d * pressure), (int)(219d - 132d * pressure)), .9f))
                     g.DrawLine(pen, px, 311f - amp, px, 311f + amp * .92f);
             }
         }
