@@ -120,11 +120,11 @@ namespace HushSetup {
                 for (int p = 1; p < points.Length; p++) {
                     double x = points[p].X;
                     // Fades the ribbon in over its first 180 px.
-                    double right = Clamp((x - first) / 180d);
+                    double fade = Clamp((x - first) / 180d);
                     double peak = mode == 1 ? Bump(x, 699d, 55d) : mode == 0 ? Bump(x, 980d, 56d) : Bump(x, 482d, 126d);
                     // Opacity falls as (1−f)³. Layer 0 gets the full 0.43 or 0.31 times the fade,
                     // while a layer at f = 0.5 gets an eighth of that.
-                    double alpha = (mode == 0 ? 0.43 : 0.31) * right * Math.Pow(1d - f, 3d);
+                    double alpha = (mode == 0 ? 0.43 : 0.31) * fade * Math.Pow(1d - f, 3d);
                     // Near the mode's peak x the colour moves from grey (193,184,187) toward red
                     // (254,45,57). Layer 0 is 1.2 px wide, every other layer 0.46 px, and each
                     // segment gets its own pen.
@@ -210,18 +210,18 @@ namespace HushSetup {
                 float px = WaveBounds.Left + (WaveBounds.Width - 1) * (float)x;
                 // The envelope is six bumps in normalized x, the tallest being 74 near x 0.45, and
                 // it sets the bar lengths.
-                double beta = 12d * Bump(x, .24, .12) + 44d * Bump(x, .31, .043) + 74d * Bump(x, .448, .052) + 31d * Bump(x, .59, .033) + 51d * Bump(x, .725, .047) + 20d * Bump(x, .865, .049);
+                double envelope = 12d * Bump(x, .24, .12) + 44d * Bump(x, .31, .043) + 74d * Bump(x, .448, .052) + 31d * Bump(x, .59, .033) + 51d * Bump(x, .725, .047) + 20d * Bump(x, .865, .049);
                 // Varies from 0.37 to 1 by bar index alone, so the pattern of tall and short bars
                 // never moves with phase.
                 double activity = .37 + .63 * Math.Pow(Math.Sin(i * 2.12 + .63), 2d);
                 // Only this ±11% shimmer depends on phase, and it travels along x as phase grows.
-                float amp = (float)(beta * activity * (.89 + .11 * Math.Sin(x * 13d - phase)));
+                float amp = (float)(envelope * activity * (.89 + .11 * Math.Sin(x * 13d - phase)));
                 // The tint centre drifts between 0.43 and 0.51 at half the phase rate. Bars near
                 // it lose green and blue toward (239,80,87).
                 double center = .47 + .04 * Math.Sin(phase * .5);
-                double pressure = Bump(x, center, .17);
+                double tint = Bump(x, center, .17);
                 // Each bar extends amp above y 311 and 0.92 × amp below it.
-                using (Pen pen = new Pen(ColorAt(.78, 239, (int)(220d - 140d * pressure), (int)(219d - 132d * pressure)), .9f))
+                using (Pen pen = new Pen(ColorAt(.78, 239, (int)(220d - 140d * tint), (int)(219d - 132d * tint)), .9f))
                     g.DrawLine(pen, px, 311f - amp, px, 311f + amp * .92f);
             }
         }
