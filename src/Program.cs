@@ -55,7 +55,7 @@ namespace HushSetup {
             AutoScaleMode=AutoScaleMode.None; DoubleBuffered=true;
             Font=new Font("Segoe UI",10); BackColor=Color.FromArgb(10,10,10);ForeColor=Ink;
             try{Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);}catch{}
-            Label title=AddLabel(this,"Установка HUSH®",49,7,440,25,11,Ink,false);title.BackColor=Color.Transparent;
+            AddLabel(this,"Установка HUSH®",49,7,440,25,11,Ink,false);
             AddChrome("—","Свернуть",905,()=>WindowState=FormWindowState.Minimized);AddChrome("×","Закрыть",955,Close);
             step=AddLabel(this,"УСТАНОВКА",45,141,285,24,10,Accent,true);
             heading=AddLabel(this,"Добро пожаловать\nв мастер установки\nHUSH®",41,166,525,178,32,Ink,true);
