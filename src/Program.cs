@@ -60,8 +60,8 @@ namespace HushSetup {
             step=AddLabel(this,"УСТАНОВКА",45,141,285,24,10,Accent,true);
             heading=AddLabel(this,"Добро пожаловать\nв мастер установки\nHUSH®",41,166,525,178,32,Ink,true);
             description=AddLabel(this,"Плагин и библиотека из 9 648 звуков\nдля After Effects и Premiere Pro.",46,355,470,66,13,Muted,false);
-            Label curiosity=AddLabel(this,"Дай движению голос.",46,504,330,30,14,Ink,false);
-            curiosity.Font=new Font("Segoe UI",14,FontStyle.Italic);
+            Label tagline=AddLabel(this,"Дай движению голос.",46,504,330,30,14,Ink,false);
+            tagline.Font=new Font("Segoe UI",14,FontStyle.Italic);
             card=new Panel{Left=46,Top=ActivationTop,Width=448,Height=173,BackColor=PanelBg,Visible=false};
             card.Paint+=(sender,args)=>{using(Pen p=new Pen(Color.FromArgb(65,50,57)))args.Graphics.DrawRectangle(p,0,0,card.Width-1,card.Height-1);};
             Controls.Add(card);
